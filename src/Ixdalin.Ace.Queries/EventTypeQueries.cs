@@ -9,6 +9,10 @@ using System.Threading.Tasks;
 
 namespace Ixdalin.Ace.Queries
 {
+    public class EventTypeQueryResult : AcePagedResult<AceEventType, string>
+    {
+    }
+
     public class EventTypeQueries : IEventTypeQueries
     {
         private readonly IConnectionStringProvider _connectionStringProvider;
