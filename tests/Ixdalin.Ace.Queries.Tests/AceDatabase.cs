@@ -11,11 +11,12 @@ namespace Ixdalin.Ace.Queries.Tests
     /// </summary>
     public sealed class AceDatabase : IConnectionStringProvider, IDisposable
     {
+        private readonly string _file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".db");
         private readonly TdsServer _server;
 
         public AceDatabase(string inserts)
         {
-            _server = new TdsServer(0, Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".db"));
+            _server = new TdsServer(0, _file);
             using (var connection = new SqlConnection(GetConnectionString()))
             using (var command = new SqlCommand(inserts, connection))
             {
@@ -26,6 +27,10 @@ namespace Ixdalin.Ace.Queries.Tests
 
         public string GetConnectionString() => $"Data Source=127.0.0.1,{_server.Port};User ID=sa;Password=any;Encrypt=false";
 
-        public void Dispose() => _server.Dispose();
+        public void Dispose()
+        {
+            _server.Dispose();
+            File.Delete(_file);
+        }
     }
 }
