@@ -22,6 +22,7 @@ namespace Stubs.SqlServer
         const byte PreLogin = 0x12, Login7 = 0x10, SqlBatch = 0x01, Rpc = 0x03, Reply = 0x04;
         const ushort DoneMore = 0x01, DoneError = 0x02, DoneCount = 0x10;
         const ushort SpExecuteSql = 10;
+        const string ServerName = "SQL Server stand-in";
         // SQL_Latin1_General_CP1_CI_AS
         static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
 
@@ -161,12 +162,11 @@ namespace Stubs.SqlServer
 
         static void WriteLoginReply(BinaryWriter w)
         {
-            const string name = "SQL Server stand-in";
             w.Write((byte)0xAD); // LOGINACK
-            w.Write((ushort)(1 + 4 + 1 + name.Length * 2 + 4));
+            w.Write((ushort)(1 + 4 + 1 + ServerName.Length * 2 + 4));
             w.Write((byte)1); // SQL_TSQL
             w.Write(new byte[] { 0x74, 0x00, 0x00, 0x04 });
-            WriteBVarChar(w, name);
+            WriteBVarChar(w, ServerName);
             w.Write(new byte[] { 16, 0, 0, 0 });
             w.Write((byte)0xE3); // ENVCHANGE: SQL collation
             w.Write((ushort)(2 + Collation.Length + 1));
@@ -450,15 +450,14 @@ namespace Stubs.SqlServer
 
         static void WriteError(BinaryWriter w, string message)
         {
-            const string server = "SQL Server stand-in";
             w.Write((byte)0xAA); // ERROR
-            w.Write((ushort)(4 + 1 + 1 + 2 + message.Length * 2 + 1 + server.Length * 2 + 1 + 4));
+            w.Write((ushort)(4 + 1 + 1 + 2 + message.Length * 2 + 1 + ServerName.Length * 2 + 1 + 4));
             w.Write(50000);
             w.Write((byte)1); // state
             w.Write((byte)16); // class
             w.Write((ushort)message.Length);
             w.Write(Encoding.Unicode.GetBytes(message));
-            WriteBVarChar(w, server);
+            WriteBVarChar(w, ServerName);
             WriteBVarChar(w, "");
             w.Write(1); // line
             WriteDone(w, DoneError, 0);
