@@ -124,7 +124,8 @@ INSERT INTO EVENTTYPESTOCATEGORIES (EVENTTYPEID, EVENTCATEGORYID) VALUES ('E1', 
 INSERT INTO PERSONS (PERSID, PERSCLASS) VALUES ('P1', 'E');
 INSERT INTO ACPERSONS (PERSID, STATUS, EXTOPENTIME, LOCKED) VALUES ('P1', 1, 1, 0);
 INSERT INTO CARDS (PERSID, CODEDATA, CODETYPE, STATUS, VALIDFROM, VALIDUNTIL, USAGETYPEID) VALUES
- ('P1', X'0A1B2C', 'MIFARE', 1, '2024-01-01 00:00:00', '2025-06-30 12:00:00', 'FF00011A00000001');
+ ('P1', X'0A1B2C', 'MIFARE', 1, '2024-01-01 00:00:00', '2025-06-30 12:00:00', 'FF00011A00000001'),
+ ('P1', X'00112233445566778899AABBCCDDEEFF', 'MIFARE', 1, NULL, NULL, 'FF00011A00000001');
 INSERT INTO BLACKLIST (CODEDATA) VALUES (X'0A1B2C');");
             var queries = new OssSoCardQueries(NullLogger<OssSoCardQueries>.Instance, db);
 
@@ -136,6 +137,8 @@ INSERT INTO BLACKLIST (CODEDATA) VALUES (X'0A1B2C');");
                  card.HasExtendedUnlockTime, card.LockedCredentialHolder, card.InvalidCredentialHolderClass));
 
             Assert.Null((await queries.QueryAsync(new AceOssSoCardQuery { CodeData = "FFFF", CardType = "MIFARE" })).Card);
+            var longCode = "00112233445566778899AABBCCDDEEFF";
+            Assert.Equal(longCode, (await queries.QueryAsync(new AceOssSoCardQuery { CodeData = longCode, CardType = "MIFARE" })).Card?.CodeData);
         }
 
         [Fact]
