@@ -10,10 +10,6 @@ using System.Threading.Tasks;
 
 namespace Ixdalin.Ace.Queries
 {
-    public class DeviceQueryResult : AcePagedResult<AceDevice, string>
-    {
-    }
-
     public class DeviceQueries : IDeviceQueries
     {
         private readonly ILogger<DeviceQueries> _logger;

@@ -9,10 +9,6 @@ using System.Threading.Tasks;
 
 namespace Ixdalin.Ace.Queries
 {
-    public class EventTypeQueryResult : AcePagedResult<AceEventType, string>
-    {
-    }
-
     public class EventTypeQueries : IEventTypeQueries
     {
         private readonly IConnectionStringProvider _connectionStringProvider;
