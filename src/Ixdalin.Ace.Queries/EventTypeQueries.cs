@@ -30,13 +30,13 @@ LEFT JOIN [bsUser].[EVENTTYPESTOCATEGORIES] e2c ON e2c.[EVENTTYPEID]=e.[EVENTTYP
 LEFT JOIN [bsuser].[EVENTCATEGORIES] c ON c.[EVENTCATEGORYID]=e2c.[EVENTCATEGORYID] 
 ";
 
-        const string EventNumberNoJoinQuery = @"
+        const string EventTypeIdNoJoinQuery = @"
 SELECT TOP (@limit) 
 e.[EVENTTYPEID]
 FROM [bsUser].[EVENTTYPES] e 
 ";
 
-        const string EventNumberNoJoinUnboundedQuery = @"
+        const string EventTypeIdNoJoinUnboundedQuery = @"
 SELECT 
 e.[EVENTTYPEID]
 FROM [bsUser].[EVENTTYPES] e 
@@ -55,12 +55,12 @@ FROM [bsUser].[EVENTTYPES] e
             {
                 await connection.OpenAsync();
 
-                var eventNumbersQuery = CreateEventIdsQuery(query);
-                var eventNumbers = (await connection.QueryAsync<string>(eventNumbersQuery.Sql, eventNumbersQuery.Parameters)).ToList();
-                if (eventNumbers.Count == 0)
+                var eventTypeIdsQuery = CreateEventIdsQuery(query);
+                var eventTypeIds = (await connection.QueryAsync<string>(eventTypeIdsQuery.Sql, eventTypeIdsQuery.Parameters)).ToList();
+                if (eventTypeIds.Count == 0)
                     return new EventTypeQueryResult();
 
-                var eventTypeQuery = CreateQuery(eventNumbers, "EVENTTYPEID"); // run a better query now that we have the ids
+                var eventTypeQuery = CreateQuery(eventTypeIds, "EVENTTYPEID"); // run a better query now that we have the ids
                 var lookup = new Dictionary<string, AceEventType>();
                 var eventTypes = (await connection.QueryAsync<AceEventType, AceEventCategory, AceEventType>(eventTypeQuery.Sql, (eventType, eventCategory) =>
                 {
@@ -127,7 +127,7 @@ FROM [bsUser].[EVENTTYPES] e
 
             if (!query.DisablePaging)
             {
-                buffer.AppendLine(EventNumberNoJoinQuery);
+                buffer.AppendLine(EventTypeIdNoJoinQuery);
 
                 // Paging limit
                 var limit = query.Limit + 1;
@@ -135,7 +135,7 @@ FROM [bsUser].[EVENTTYPES] e
             }
             else
             {
-                buffer.AppendLine(EventNumberNoJoinUnboundedQuery);
+                buffer.AppendLine(EventTypeIdNoJoinUnboundedQuery);
             }
 
             // Filters
