@@ -112,8 +112,7 @@ FROM (
                 await connection.OpenAsync();
 
                 var (sql, parameters) = CreateQuery(query);
-                var deviceQuery = new DapperQuery(sql, parameters);
-                var devices = (await connection.QueryAsync<AceDevice>(deviceQuery.Sql, deviceQuery.Parameters)).ToList();
+                var devices = (await connection.QueryAsync<AceDevice>(sql, parameters)).ToList();
 
                 return new DeviceQueryResult
                 {

@@ -80,8 +80,7 @@ SELECT
                 _logger.LogDebug($"Initiating query for card of type {query.CardType} with code data {query.CodeData}");
                 await connection.OpenAsync();
                 var (cardQuery, parameters) = CreateQuery(query);
-                var dapperQuery = new DapperQuery(cardQuery, parameters);
-                var cards = (await connection.QueryAsync<AceOssSoCard>(dapperQuery.Sql, dapperQuery.Parameters)).ToList();
+                var cards = (await connection.QueryAsync<AceOssSoCard>(cardQuery, parameters)).ToList();
                 var result = new OssSoCardQueryResult
                 {
                     Card = cards.Take(query.Limit).FirstOrDefault()
