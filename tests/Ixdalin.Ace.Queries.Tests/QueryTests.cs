@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Ixdalin.Ace.Queries.Tests
 {
-    public class QueryJobTests
+    public class QueryTests
     {
         [Fact]
         public async Task Areas_PagedByCursor_WithCounts_NoDeleted_ByDivision()
